@@ -8,7 +8,7 @@ namespace Example
 {
     public static class Program
     {
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
             var task = new ImportDataWithPagingScheduledTask();
             foreach (var argument in args)
@@ -27,9 +27,7 @@ namespace Example
                 }
             }
 
-            var success = task.Run();
-            Console.WriteLine("Run() returned " + success);
-            return success ? 0 : 1;
+            Console.WriteLine("Run() returned " + task.Run());
         }
     }
 }
