@@ -6,7 +6,6 @@ namespace Dynamicweb.Logging
 {
     public enum LogLevel
     {
-        Information,
         Error
     }
 
