@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Xml;
 using Dynamicweb.DataIntegration.Integration.ERPIntegration;
 using Xunit;
@@ -71,20 +72,24 @@ namespace ImportDataWithPaging.Tests
         {
             Task.WebServiceUrl = FreeUrl();
             Task.MaximumRepeat = 3;
+            Task.RequestDelaySeconds = 1;
+            var clock = Stopwatch.StartNew();
 
             Assert.Null(Call("ExecuteRequest", "<GetEcomData />", null));
             Assert.Equal(3, TaskLog.Split("Error occurred when sending request to remote system").Length - 1);
             WriteSite();
             var error = Assert.Throws<Exception>(() => Call("ImportData", null, ActivityPath, "Products.log", string.Empty, null));
             Assert.Equal($"Xml returned from the web service: '{Task.WebServiceUrl}' is empty", error.Message);
+            // Each of the six requests but the first waits the delay after the one before it.
+            Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(5), clock.Elapsed.ToString());
         }
 
         [Fact]
         public void SendCertifyBatchMessageMovesTheErpCheckpoint()
         {
-            Task.WebServiceUrl = StartErp();
+            var url = Task.WebServiceUrl = StartErp();
             Task.CustomModifier = "site2";
-            string Page() => ErpServiceCaller.GetDataFromRequestString(Task.WebServiceUrl, null, "<GetEcomData Qty=\"2\" CustomModifier=\"site2\" />", TimeSpan.Zero, null);
+            string Page() => ErpServiceCaller.GetDataFromRequestString(url, null, "<GetEcomData Qty=\"2\" CustomModifier=\"site2\" />", TimeSpan.Zero, null);
 
             Call("SendCertifyBatchMessage", Xml(Page()));
             Assert.Contains("Sent notification to ERP to certify batch id", TaskLog);
@@ -94,6 +99,14 @@ namespace ImportDataWithPaging.Tests
             Call("SendCertifyBatchMessage", Xml("<tables />"));
             Assert.Contains("There is no batch id in the response", TaskLog);
             Assert.Equal(2, TaskLog.Split("Sent notification").Length);
+
+            // Through a preconfigured endpoint, with the URL and Request XML hidden and empty.
+            WriteEndpoints(url);
+            Task.Endpoint = "1";
+            Task.WebServiceUrl = Task.RequestXml = null;
+            Call("SendCertifyBatchMessage", Xml(Page()));
+            Assert.DoesNotContain("There was an error setting the batch id certify", TaskLog);
+            Assert.DoesNotContain("<item>", Page());
         }
     }
 }

@@ -61,6 +61,7 @@ namespace ImportDataWithPaging.Tests
         public void IsExportDoneOnEmptyTablesOrEmptyBatchId()
         {
             Assert.False((bool)Call("IsExportDone", Xml(Page)));
+            Assert.False((bool)Call("IsExportDone", Xml(Page.Substring(Page.IndexOf("?>") + 2))));
             Assert.True((bool)Call("IsExportDone", Xml("<?xml version=\"1.0\"?><tables batchId=\"5f0c4b8e-3c1a-4d7e-9a51-1b2c3d4e5f60\"><table tableName=\"EcomProducts\" /></tables>")));
             Assert.True((bool)Call("IsExportDone", Xml(Page.Replace("5f0c4b8e-3c1a-4d7e-9a51-1b2c3d4e5f60", Guid.Empty.ToString()))));
         }

@@ -403,7 +403,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
                     Logger.Log("Batch id from response is: " + batchId + ".");
 
                     var requestXmlDocument = new XmlDocument();
-                    requestXmlDocument.LoadXml(RequestXml);
+                    requestXmlDocument.LoadXml(string.IsNullOrEmpty(Endpoint) ? RequestXml : GetXmlRequest());
 
                     var certifyBatchAsSuccessfulAttribute = requestXmlDocument.CreateAttribute("CertifyBatchAsSuccessful");
                     requestXmlDocument.DocumentElement.Attributes.Append(certifyBatchAsSuccessfulAttribute).Value = batchId;
@@ -416,7 +416,18 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
                         Logger.Log($"Request: {requestXmlDocument.InnerXml}.");
                     }
 
-                    string responseBatch = ErpServiceCaller.GetDataFromRequestString(WebServiceUrl, SecurityKey, requestXmlDocument.InnerXml, GetRequestTimeout(), Logger);
+                    string responseBatch;
+                    if (string.IsNullOrEmpty(Endpoint))
+                    {
+                        responseBatch = ErpServiceCaller.GetDataFromRequestString(WebServiceUrl, SecurityKey, requestXmlDocument.InnerXml, GetRequestTimeout(), Logger);
+                    }
+                    else
+                    {
+                        var endpointObj = _endpointService.GetEndpointById(Converter.ToInt32(Endpoint));
+                        responseBatch = _endpointService.IsDynamicwebServiceEndpoint(endpointObj) ?
+                            _endpointService.Execute(endpointObj.Id, _endpointService.GetDynamicwebServiceSoapBody(endpointObj, requestXmlDocument.InnerXml)) :
+                            _endpointService.Execute(endpointObj.Id, requestXmlDocument.InnerXml);
+                    }
 
                     if (LogRequestAndResponse)
                     {
@@ -445,11 +456,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
                 {
                     return true;
                 }
-                else if(xDoc.ChildNodes.Count == 1)
-                {
-                    return true;
-                }
-                else if(xDoc.ChildNodes.Count > 1)
+                else if(xDoc.ChildNodes.Count >= 1)
                 {
                     var node = xDoc.SelectSingleNode("/tables");
                     if (node != null)
@@ -528,7 +535,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
                 {
                     if(requestDelay != TimeSpan.Zero)
                     {
-                        requestStopWatch.Start();
+                        requestStopWatch.Restart();
                     }
 
                     triesCount++;
@@ -558,7 +565,6 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
             while (triesCount < MaximumRepeat);
            
 
-            requestStopWatch.Stop();
             responseString = null; 
 
             return responseXmlDocument;
