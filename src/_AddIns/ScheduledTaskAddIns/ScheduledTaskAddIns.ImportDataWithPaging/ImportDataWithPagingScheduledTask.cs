@@ -649,24 +649,24 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
             {
                 document.LoadXml(xml);
             }
-            catch (Exception exxc)
+            catch (Exception e)
             {
                 document = null;
-                Logger.Log(LogLevel.Error, "String is not valid XML format: '{0}'.", exxc);
+                Logger.Log(LogLevel.Error, "String is not valid XML format: '{0}'.", e);
             }
 
             return document;
         }
 
-        void SafelySendMail(string message, Information.MessageType mt)
+        void SafelySendMail(string message, Information.MessageType messageType)
         {
             try
             {
-                SendMail(message, mt);
+                SendMail(message, messageType);
             }
-            catch (Exception ee)
+            catch (Exception e)
             {
-                Logger.Error("Error Sending Mail " + ee.Message, ee);
+                Logger.Error("Error Sending Mail " + e.Message, e);
             }
         }
 
@@ -676,9 +676,9 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
             {
                 SendMail(message);
             }
-            catch (Exception ee)
+            catch (Exception e)
             {
-                Logger.Error("Error Sending Mail " + ee.Message, ee);
+                Logger.Error("Error Sending Mail " + e.Message, e);
             }
         }
 
