@@ -463,9 +463,9 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
                     {
                         if (node.ChildNodes.Count > 0)
                         {
-                            foreach (var child in node.ChildNodes)
+                            foreach (XmlNode child in node.ChildNodes)
                             {
-                                if(((XmlNode)child).ChildNodes.Count > 0)
+                                if(child.ChildNodes.Count > 0)
                                 {
                                     return false;
                                 }
@@ -517,7 +517,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
 
                     if (string.IsNullOrEmpty(Endpoint))
                     {
-                        responseString = Dynamicweb.DataIntegration.Integration.ERPIntegration.ErpServiceCaller.GetDataFromRequestString(WebServiceUrl, SecurityKey, request, GetRequestTimeout(), Logger);
+                        responseString = ErpServiceCaller.GetDataFromRequestString(WebServiceUrl, SecurityKey, request, GetRequestTimeout(), Logger);
                     }
                     else
                     {
