@@ -416,18 +416,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
                         Logger.Log($"Request: {requestXmlDocument.InnerXml}.");
                     }
 
-                    string responseBatch;
-                    if (string.IsNullOrEmpty(Endpoint))
-                    {
-                        responseBatch = ErpServiceCaller.GetDataFromRequestString(WebServiceUrl, SecurityKey, requestXmlDocument.InnerXml, GetRequestTimeout(), Logger);
-                    }
-                    else
-                    {
-                        var endpointObj = _endpointService.GetEndpointById(Converter.ToInt32(Endpoint));
-                        responseBatch = _endpointService.IsDynamicwebServiceEndpoint(endpointObj) ?
-                            _endpointService.Execute(endpointObj.Id, _endpointService.GetDynamicwebServiceSoapBody(endpointObj, requestXmlDocument.InnerXml)) :
-                            _endpointService.Execute(endpointObj.Id, requestXmlDocument.InnerXml);
-                    }
+                    string responseBatch = SendRequest(requestXmlDocument.InnerXml);
 
                     if (LogRequestAndResponse)
                     {
@@ -515,17 +504,7 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
                         }
                     }
 
-                    if (string.IsNullOrEmpty(Endpoint))
-                    {
-                        responseString = ErpServiceCaller.GetDataFromRequestString(WebServiceUrl, SecurityKey, request, GetRequestTimeout(), Logger);
-                    }
-                    else
-                    {
-                        var endpointObj = _endpointService.GetEndpointById(Converter.ToInt32(Endpoint));
-                        responseString = _endpointService.IsDynamicwebServiceEndpoint(endpointObj) ?
-                            _endpointService.Execute(endpointObj.Id, _endpointService.GetDynamicwebServiceSoapBody(endpointObj, request)) :
-                            _endpointService.Execute(endpointObj.Id, request);
-                    }
+                    responseString = SendRequest(request);
                 }
                 catch (Exception e)
                 {
@@ -568,6 +547,19 @@ namespace Dynamicweb.DataIntegration.ScheduledTaskAddIns.ImportDataWithPaging
             responseString = null; 
 
             return responseXmlDocument;
+        }
+
+        string SendRequest(string request)
+        {
+            if (string.IsNullOrEmpty(Endpoint))
+            {
+                return ErpServiceCaller.GetDataFromRequestString(WebServiceUrl, SecurityKey, request, GetRequestTimeout(), Logger);
+            }
+
+            var endpointObj = _endpointService.GetEndpointById(Converter.ToInt32(Endpoint));
+            return _endpointService.IsDynamicwebServiceEndpoint(endpointObj) ?
+                _endpointService.Execute(endpointObj.Id, _endpointService.GetDynamicwebServiceSoapBody(endpointObj, request)) :
+                _endpointService.Execute(endpointObj.Id, request);
         }
 
         private TimeSpan GetRequestTimeout()
